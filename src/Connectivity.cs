@@ -205,7 +205,7 @@ namespace com.branovik.agent.module.tcp
             if (foundError)
             {
                 dto.errorString = message.ToString();
-                message.Append(" TaskID= " + dto.taskId_str);
+                message.Append(" TaskID= " + dto.taskId);
                 if (Logger.IsErrorEnabled)
                 {
                     Logger.Error(message.ToString());

@@ -396,7 +396,7 @@ namespace com.branovik.agent.module.tcp
 
             if (errorInput) {
                     dto.errorString = sb.ToString();
-                    sb.Append(" TaskID= " + dto.taskId_str);
+                    sb.Append(" TaskID= " + dto.taskId);
 
                     if (Logger.IsErrorEnabled) {
                         Logger.Error(sb.ToString());
