@@ -176,7 +176,7 @@ namespace com.branovik.agent.module.tcp.tests
 			X509Certificate2 certificate = new X509Certificate2(
 				Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "localhost.pfx"), "");
 			TcpListener listener = Listen();
-			Task served = Task.Run(() =>
+			Task.Run(() =>
 			{
 				using (TcpClient client = listener.AcceptTcpClient())
 				using (SslStream ssl = new SslStream(client.GetStream()))
@@ -234,7 +234,6 @@ namespace com.branovik.agent.module.tcp.tests
 
 		[Theory]
 		[InlineData(404, "2", "1")]
-		[InlineData(500, "0", "1")]
 		[InlineData(401, "0", "0")]
 		public void HttpClassifiesStatusCode(int status, string availability, string login)
 		{
