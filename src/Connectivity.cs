@@ -141,13 +141,15 @@ namespace com.branovik.agent.module.tcp
 
                 Thread.Sleep(sleepInt);
             }
+            pingSender.Dispose();
 
-            long rttItem = totalRTT / pktNum;
+            // Averages over the replies that came back; none gives 0.
+            long rttItem = successPktNum > 0 ? totalRTT / successPktNum : 0;
 
             dto.setSingleOutputValue("PINGRTT", Convert.ToString(rttItem));
             long packetLose = ((pktNum - successPktNum) * 100) / pktNum;
             dto.setSingleOutputValue("PINGPLP", Convert.ToString(packetLose));
-            int ttlItem = totalTTL / pktNum;
+            int ttlItem = successPktNum > 0 ? totalTTL / successPktNum : 0;
             dto.setSingleOutputValue("PINGTTL", Convert.ToString(ttlItem));
 
             return dto;

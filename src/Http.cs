@@ -109,12 +109,15 @@ namespace com.branovik.agent.module.tcp
 								Logger.Debug("Sending HTTP Request to " + targetUrl);
 							}                                                    							
                             // Follows plain-http redirects one request at a time; each pass makes
-                            // a new request and replaces the timing. No limit on hops, so a
-                            // redirect loop does not end on its own.
+                            // a new request and replaces the timing. After as many hops as
+                            // MaximumAutomaticRedirections allows, the last redirect is classified.
+                            String firstAuthority = new Uri(targetUrl).Authority;
+                            int redirects = 0;
                             while (true)
 							{
 								HttpWebRequest httpRequest = (HttpWebRequest) WebRequest.Create(targetUrl);
-								if (!String.IsNullOrEmpty(username))
+								// Credentials go only to the first url's host and port.
+								if (!String.IsNullOrEmpty(username) && new Uri(targetUrl).Authority == firstAuthority)
 								{
                                     // A username without an auth type falls back to Basic.
                                     if (String.IsNullOrEmpty(authtype)) {
@@ -143,7 +146,7 @@ namespace com.branovik.agent.module.tcp
 									response = (HttpWebResponse)httpRequest.GetResponse();
 
 									//Check if there is a location header
-									if (response.Headers["Location"] != null)
+									if (response.Headers["Location"] != null && redirects++ < httpRequest.MaximumAutomaticRedirections)
 									{
 										redirectURL = response.Headers["Location"].ToString();
 										//If it is redirected here
@@ -173,7 +176,7 @@ namespace com.branovik.agent.module.tcp
 											try
 											{
 												Uri targetUri = new Uri(targetUrl);
-												targetUrl = "http://" + targetUri.Host + redirectURL;
+												targetUrl = "http://" + targetUri.Authority + redirectURL;
 												response.Close();
 												continue; //Get to redirected site
 											}
@@ -317,7 +320,7 @@ namespace com.branovik.agent.module.tcp
 							dto.setSingleOutputValue("HTTP_CNTMATCHED", FAILED);												
 						}
 
-						// Holds the last Location seen, including an https one that was not
+						// Holds the last Location followed, or an https one that was not
 						// followed.
 						if (!String.IsNullOrEmpty(redirectURL)) 
 						{

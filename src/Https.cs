@@ -100,12 +100,16 @@ namespace com.branovik.agent.module.tcp
                             }
 
                             string statusCode = null;
+                            String firstAuthority = new Uri(connectUrl).Authority;
+                            int redirects = 0;
 
+                            // After as many hops as MaximumAutomaticRedirections allows, the last redirect is classified.
                             while (true)
                             {
                                 HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(connectUrl);
 
-                                if (!String.IsNullOrEmpty(userName))
+                                // Credentials go only to the first url's host and port.
+                                if (!String.IsNullOrEmpty(userName) && new Uri(connectUrl).Authority == firstAuthority)
                                 {
                                     if(String.IsNullOrEmpty(authType))
                                     {
@@ -135,10 +139,8 @@ namespace com.branovik.agent.module.tcp
 
                                 httpRequest.AllowAutoRedirect = false;
 
-                                if (httpSessionCookies.Count > 0)
-                                {
-                                    httpRequest.CookieContainer = httpSessionCookies;
-                                }
+                                // The container also gathers the cookies each response sets.
+                                httpRequest.CookieContainer = httpSessionCookies;
 
                                 if (httpRequest.Credentials != null)
                                 {
@@ -157,7 +159,7 @@ namespace com.branovik.agent.module.tcp
 
                                     // In the case of a redirect, attempt to retrieve the new server URL
                                     
-                                    if(httpCallResponse.Headers["Location"] != null)
+                                    if(httpCallResponse.Headers["Location"] != null && redirects++ < httpRequest.MaximumAutomaticRedirections)
                                     {
                                         RedirectLocation = httpCallResponse.Headers["Location"].ToString();
 
@@ -179,6 +181,7 @@ namespace com.branovik.agent.module.tcp
 
                                                 // Keep the session cookies for the new target
                                                 httpSessionCookies.Add(new Uri(connectUrl), httpCallResponse.Cookies);
+                                                httpCallResponse.Close();
 
                                                 // Redirect to the new address. Re-create the httpRequest URL
                                                 continue;
@@ -192,8 +195,9 @@ namespace com.branovik.agent.module.tcp
                                             {
                                                 Uri currentUri = new Uri(connectUrl);
                                                 // It's a relative path, append the host portion to the relative path.
-                                                connectUrl = "https://" + currentUri.Host + RedirectLocation;
+                                                connectUrl = "https://" + currentUri.Authority + RedirectLocation;
                                                 httpSessionCookies.Add(currentUri, httpCallResponse.Cookies);
+                                                httpCallResponse.Close();
                                                 continue;
                                             }
                                             catch (Exception) { }
@@ -464,7 +468,7 @@ namespace com.branovik.agent.module.tcp
                 if (!(uri2.Scheme == "https"))
                 {
                     // Extract the authority sections manually and change schemes, then rebuild
-                    fullURl = "https://" + uri2.Host + uri2.PathAndQuery;
+                    fullURl = "https://" + uri2.Authority + uri2.PathAndQuery;
 
                     if (Logger.IsDebugEnabled)
                     {

@@ -405,9 +405,11 @@ namespace com.branovik.agent.module.tcp
 		public static bool isFullUrl(string url)
 		{
 			//07July08 - modified so it matches url IP address..ie. http://255.255.255.255:81/login.asp
+			// The repeated groups are atomic (?>...), so a url that fails does not backtrack through
+			// every split of a word; they match the same urls.
 			string urlPattern = "^(https?://)"
-				+ "([\\w]+([-]?[\\w]+)*)+([.]([\\w]+([-]?[\\w]+)*)+)+[.][\\w]+(:[\\d]+)?"    // host.domain.com
-				+ "(/([\\w?]+[-.,'\"/\\\\@+&%$#_=]*)*)*$";
+				+ "(?>([\\w]+([-]?[\\w]+)*)+)([.](?>([\\w]+([-]?[\\w]+)*)+))+[.][\\w]+(:[\\d]+)?"    // host.domain.com
+				+ "(/(?>([\\w?]+[-.,'\"/\\\\@+&%$#_=]*)*))*$";
 			return Regex.IsMatch(url, (urlPattern), RegexOptions.IgnoreCase);
 		}
 

@@ -101,6 +101,39 @@ namespace com.branovik.agent.module.tcp.tests
 			return http;
 		}
 
+		private static readonly X509Certificate2 Certificate = new X509Certificate2(
+			Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "localhost.pfx"), "");
+
+		// Answers each https connection with reply(request head) and closes it, until the listener stops.
+		private static TcpListener ServeHttps(Func<string, string> reply)
+		{
+			TcpListener listener = Listen();
+			Task.Run(() =>
+			{
+				try
+				{
+					while (true)
+					{
+						using (TcpClient client = listener.AcceptTcpClient())
+						using (SslStream ssl = new SslStream(client.GetStream()))
+						{
+							ssl.AuthenticateAsServer(Certificate, false, SslProtocols.Tls12, false);
+							StreamReader reader = new StreamReader(ssl);
+							string request = "";
+							for (string line = reader.ReadLine(); !String.IsNullOrEmpty(line); line = reader.ReadLine())
+							{
+								request += line + "\n";
+							}
+							byte[] bytes = Encoding.ASCII.GetBytes(reply(request));
+							ssl.Write(bytes, 0, bytes.Length);
+						}
+					}
+				}
+				catch (Exception) { }
+			});
+			return listener;
+		}
+
 		private static void Reply(HttpListenerContext context, int status, string body)
 		{
 			byte[] bytes = Encoding.ASCII.GetBytes(body);
@@ -173,28 +206,32 @@ namespace com.branovik.agent.module.tcp.tests
 		[Fact]
 		public void HttpsReportsSelfSignedCertificate()
 		{
-			X509Certificate2 certificate = new X509Certificate2(
-				Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "localhost.pfx"), "");
-			TcpListener listener = Listen();
-			Task.Run(() =>
-			{
-				using (TcpClient client = listener.AcceptTcpClient())
-				using (SslStream ssl = new SslStream(client.GetStream()))
-				{
-					ssl.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
-					StreamReader reader = new StreamReader(ssl);
-					while (!String.IsNullOrEmpty(reader.ReadLine())) { }
-					byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok");
-					ssl.Write(reply, 0, reply.Length);
-				}
-			});
+			TcpListener listener = ServeHttps(request => "HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok");
 			Dictionary<string, string> values = Run(new Https(), "target_uri=127.0.0.1", "port=" + PortOf(listener),
 				"timeout_val=5", "normal_responsecode=200", "warning_responsecode=404");
 			listener.Stop();
 			Assert.Equal("1", values["HTTPS_AVAILABILITY"]);
 			Assert.Equal("200", values["HTTPS_STATUSCODE"]);
 			Assert.Equal("0", values["HTTPS_CRT"]);
-			Assert.Equal((certificate.NotAfter - DateTime.Now).Days.ToString(), values["HTTPS_CRTEXP"]);
+			Assert.Equal((Certificate.NotAfter - DateTime.Now).Days.ToString(), values["HTTPS_CRTEXP"]);
+		}
+
+		// A relative Location stays on the port; the session cookie goes with the next request; a
+		// server that keeps redirecting (until its 61st answer) is followed 50 times.
+		[Theory]
+		[InlineData(true, "200", 2)]
+		[InlineData(false, "302", 51)]
+		public void HttpsFollowsRelativeLocationWithCookieUpToTheLimit(bool setsCookie, string status, int requests)
+		{
+			int count = 0;
+			TcpListener listener = ServeHttps(request => ++count > 60 || request.Contains("Cookie: s=1")
+				? "HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\nok"
+				: "HTTP/1.1 302 Found\r\n" + (setsCookie ? "Set-Cookie: s=1\r\n" : "") + "Location: /b\r\nContent-Length: 2\r\n\r\nok");
+			Dictionary<string, string> values = Run(new Https(), "target_uri=127.0.0.1", "port=" + PortOf(listener),
+				"timeout_val=5", "normal_responsecode=200", "warning_responsecode=404");
+			listener.Stop();
+			Assert.Equal(status, values["HTTPS_STATUSCODE"]);
+			Assert.Equal(requests, count);
 		}
 
 		[Theory]
@@ -275,6 +312,92 @@ namespace com.branovik.agent.module.tcp.tests
 				Assert.Equal("302", values["HTTP_STATUSCODE"]);
 				Assert.Equal(secure, values["HTTP_REDIRECT_URL"]);
 			}
+		}
+
+		// The credentials go to the first host when it asks, and not to another host it redirects to.
+		[Fact]
+		public void HttpSendsCredentialsOnlyToTheFirstHost()
+		{
+			string port = FreePort(), other = FreePort();
+			List<string> authorizations = new List<string>();
+			Action<HttpListenerContext> challenge = context =>
+			{
+				authorizations.Add(context.Request.Url.Port + " " + context.Request.Headers["Authorization"]);
+				context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"r\"");
+				context.Response.StatusCode = 401;
+			};
+			using (ServeHttp(other, challenge))
+			using (ServeHttp(port, context =>
+			{
+				if (context.Request.Headers["Authorization"] == null)
+				{
+					challenge(context);
+				}
+				else
+				{
+					authorizations.Add(port + " " + context.Request.Headers["Authorization"]);
+					context.Response.StatusCode = 302;
+					context.Response.RedirectLocation = "http://127.0.0.1:" + other + "/b";
+				}
+			}))
+			{
+				Dictionary<string, string> values = RunHttp(port, "http_username=u", "http_password=p");
+				Assert.Equal(new[] { port + " ", port + " Basic dTpw", other + " " }, authorizations);
+				Assert.Equal("401", values["HTTP_STATUSCODE"]);
+			}
+		}
+
+		[Fact]
+		public void HttpsSendsCredentialsOnlyToTheFirstHost()
+		{
+			List<string> authorizations = new List<string>();
+			Func<string, string> challenge = request =>
+			{
+				authorizations.Add(request.Contains("Authorization: Basic dTpw") ? "yes" : "no");
+				return "HTTP/1.1 401 Unauthorized\r\nWWW-Authenticate: Basic realm=\"r\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
+			};
+			TcpListener other = ServeHttps(challenge);
+			TcpListener listener = ServeHttps(request => request.Contains("Authorization") ? "HTTP/1.1 302 Found\r\nLocation: https://127.0.0.1:"
+				+ PortOf(other) + "/b\r\nContent-Length: 0\r\nConnection: close\r\n\r\n" : challenge(request));
+			Dictionary<string, string> values = Run(new Https(), "target_uri=127.0.0.1", "port=" + PortOf(listener), "timeout_val=5",
+				"normal_responsecode=200", "warning_responsecode=404", "http_username=u", "http_password=p");
+			listener.Stop();
+			other.Stop();
+			Assert.Equal(new[] { "no", "no" }, authorizations);
+			Assert.Equal("401", values["HTTPS_STATUSCODE"]);
+		}
+
+		// A relative Location stays on the port; a server that keeps redirecting (until its 61st
+		// answer) is followed 50 times and its last redirect classified.
+		[Fact]
+		public void HttpFollowsRelativeLocationUpToTheLimit()
+		{
+			string port = FreePort();
+			int count = 0;
+			using (ServeHttp(port, context =>
+			{
+				if (++count <= 60)
+				{
+					context.Response.StatusCode = 302;
+					context.Response.RedirectLocation = "/a";
+				}
+			}))
+			{
+				Dictionary<string, string> values = RunHttp(port);
+				Assert.Equal("302", values["HTTP_STATUSCODE"]);
+				Assert.Equal(51, count);
+			}
+		}
+
+		[Fact]
+		public void FullUrlCheckEndsOnDotlessHostOrUnlistedPathCharacter()
+		{
+			Task<bool> dotless = Task.Run(() => TCPHelper.isFullUrl("http://intranetservername"));
+			Task<bool> tilde = Task.Run(() => TCPHelper.isFullUrl("http://www.example.com/documents/annual_report~"));
+			Assert.True(Task.WaitAll(new Task[] { dotless, tilde }, 10000));
+			Assert.False(dotless.Result);
+			Assert.False(tilde.Result);
+			Assert.True(TCPHelper.isFullUrl("http://255.255.255.255:81/login.asp"));
 		}
 	}
 }
