@@ -117,7 +117,7 @@ namespace com.branovik.agent.module.tcp
 							{
 								HttpWebRequest httpRequest = (HttpWebRequest) WebRequest.Create(targetUrl);
 								// Credentials go only to the first url's host and port.
-								if (!String.IsNullOrEmpty(username) && new Uri(targetUrl).Authority == firstAuthority)
+								if (!String.IsNullOrEmpty(username) && httpRequest.RequestUri.Authority == firstAuthority)
 								{
                                     // A username without an auth type falls back to Basic.
                                     if (String.IsNullOrEmpty(authtype)) {

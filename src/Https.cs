@@ -109,7 +109,7 @@ namespace com.branovik.agent.module.tcp
                                 HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(connectUrl);
 
                                 // Credentials go only to the first url's host and port.
-                                if (!String.IsNullOrEmpty(userName) && new Uri(connectUrl).Authority == firstAuthority)
+                                if (!String.IsNullOrEmpty(userName) && httpRequest.RequestUri.Authority == firstAuthority)
                                 {
                                     if(String.IsNullOrEmpty(authType))
                                     {
