@@ -225,8 +225,8 @@ namespace com.branovik.agent.module.tcp.tests
 		{
 			int count = 0;
 			TcpListener listener = ServeHttps(request => ++count > 60 || request.Contains("Cookie: s=1")
-				? "HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\nok"
-				: "HTTP/1.1 302 Found\r\n" + (setsCookie ? "Set-Cookie: s=1\r\n" : "") + "Location: /b\r\nContent-Length: 2\r\n\r\nok");
+				? "HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok"
+				: "HTTP/1.1 302 Found\r\n" + (setsCookie ? "Set-Cookie: s=1\r\n" : "") + "Location: /b\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok");
 			Dictionary<string, string> values = Run(new Https(), "target_uri=127.0.0.1", "port=" + PortOf(listener),
 				"timeout_val=5", "normal_responsecode=200", "warning_responsecode=404");
 			listener.Stop();
