@@ -27,7 +27,7 @@ namespace com.branovik.agent.module.tcp
 
             string currentTime = Utility.GetCurrentTimeString();
             string taskId = Keys.ZEROSTRING;
-            string normalResponseCode, warnningResponseCode, sURI;
+            string normalResponseCode, warningResponseCode, sURI;
 
             string theDomain = String.Empty;
             string userName = String.Empty;
@@ -49,7 +49,7 @@ namespace com.branovik.agent.module.tcp
 				dto = new TcpDto(taskId);
 				dto.scanTime = currentTime;
 				normalResponseCode = (String)paramterMap[Keys.NORMAL_RESPONSECODE];
-				warnningResponseCode = (String)paramterMap[Keys.WARNING_RESPONSECODE];
+				warningResponseCode = (String)paramterMap[Keys.WARNING_RESPONSECODE];
 
                 sURI = (String)paramterMap[Keys.HTTP_URL];
 
@@ -259,7 +259,7 @@ namespace com.branovik.agent.module.tcp
                                         }
                                         dto.setAvailability(NORMAL);
                                     }
-                                    else if (warnningResponseCode.Contains(statusCode))
+                                    else if (warningResponseCode.Contains(statusCode))
                                     {
                                         if (Logger.IsDebugEnabled)
                                         {
@@ -342,10 +342,9 @@ namespace com.branovik.agent.module.tcp
                                         dto.setSingleOutputValue("HTTPS_CRT", FAILED);
                                     }
 
-                                    DateTime e = Convert.ToDateTime(myCert.GetExpirationDateString());
-                                    DateTime n = DateTime.Now;
-                                    TimeSpan t = e - n;
-                                    dto.setSingleOutputValue("HTTPS_CRTEXP", Convert.ToString(t.Days));
+                                    DateTime expiration = Convert.ToDateTime(myCert.GetExpirationDateString());
+                                    TimeSpan remaining = expiration - DateTime.Now;
+                                    dto.setSingleOutputValue("HTTPS_CRTEXP", Convert.ToString(remaining.Days));
                                 }
                                 else
                                 {
@@ -457,25 +456,25 @@ namespace com.branovik.agent.module.tcp
         // Generates a full URL from a relative path and initial URL
         protected String GenerateFullURL(String uri, String initialURL, TcpDto dto)
         {
-            String fullURl = "";
+            String fullUrl = "";
 
             try
             {
                 // Attempt to parse the URI as an absolute path (If valid, we will stop here)
-                Uri uri2 = new Uri(initialURL);
+                Uri initialUri = new Uri(initialURL);
 
                 // In case of requesting HTTPS on port 80
-                if (!(uri2.Scheme == "https"))
+                if (!(initialUri.Scheme == "https"))
                 {
                     // Extract the authority sections manually and change schemes, then rebuild
-                    fullURl = "https://" + uri2.Authority + uri2.PathAndQuery;
+                    fullUrl = "https://" + initialUri.Authority + initialUri.PathAndQuery;
 
                     if (Logger.IsDebugEnabled)
                     {
                         Logger.DebugFormat("GenerateFullURL: {0} -> URL is not a proper HTTPS URL.", initialURL);
                     }
 
-                    return fullURl;
+                    return fullUrl;
                 }
                 else
                 {
@@ -546,14 +545,14 @@ namespace com.branovik.agent.module.tcp
                 // Assemble the URL
                 if (isAbsolutePath)
                 {
-                    fullURl = "https://" + initialURL;
+                    fullUrl = "https://" + initialURL;
                 }
                 else
                 {
-                    fullURl = "https://" + uri + ":" + dto.port + "/" + initialURL;
+                    fullUrl = "https://" + uri + ":" + dto.port + "/" + initialURL;
                 }
             }
-            return fullURl;
+            return fullUrl;
         }
 
         // Extends the existing implementation by considering the host column for this check in case there is any name resolution
@@ -568,13 +567,13 @@ namespace com.branovik.agent.module.tcp
 
             // If this is ip Address, return success without checking.
 
-            System.Net.IPAddress ytemp;
-            if (System.Net.IPAddress.TryParse(dto.targetUri, out ytemp))
+            System.Net.IPAddress address;
+            if (System.Net.IPAddress.TryParse(dto.targetUri, out address))
             {
                 Logger.Debug("ResolveDns: Skipping DNS Check as it is an IP.");
                 dto.setDnsResponseValue(NORMAL);
                 dto.DnsResolved = true;
-                dto.ipEntries = new System.Net.IPAddress[] { ytemp };
+                dto.ipEntries = new System.Net.IPAddress[] { address };
                 return dto;
             }
 
