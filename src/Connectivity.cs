@@ -17,7 +17,7 @@ namespace com.branovik.agent.module.tcp
         }
 
         #region BaseModule Member 
-        public override DTOResponse Execute(DTORequest taskParmeter)
+        public override DTOResponse Execute(DTORequest taskParameter)
         {
             TcpDto dto = null;
 
@@ -26,8 +26,8 @@ namespace com.branovik.agent.module.tcp
 
             try
             {
-                Hashtable paramterMap = taskParmeter.getTaskParameter();
-                taskId = paramterMap[Keys.TASK_ID].ToString();
+                Hashtable parameterMap = taskParameter.getTaskParameter();
+                taskId = parameterMap[Keys.TASK_ID].ToString();
 
                 if (Logger.IsDebugEnabled)
                 {
@@ -37,13 +37,13 @@ namespace com.branovik.agent.module.tcp
                 dto.scanTime = currentTime;
 
                 dto = BuildScandDetailKeys(dto, null);
-                dto = ValidateAdditonalInput(paramterMap, dto);
+                dto = ValidateAdditonalInput(parameterMap, dto);
                 if (dto.errorString == null)
                 {
                     dto = TCPHelper.ResolveDns(dto);
                     if (dto.errorString == null)
                     {
-                        dto = sendPingMessage(taskParmeter, dto);
+                        dto = sendPingMessage(taskParameter, dto);
                     }
                 }
             }
@@ -84,9 +84,9 @@ namespace com.branovik.agent.module.tcp
             return returnValue;
         }
 
-        protected TcpDto sendPingMessage(DTORequest taskParmeter, TcpDto dto)
+        protected TcpDto sendPingMessage(DTORequest taskParameter, TcpDto dto)
         {
-            Hashtable paraMap = taskParmeter.getTaskParameter();
+            Hashtable paraMap = taskParameter.getTaskParameter();
             string target_uri = (String)paraMap[Keys.TARGET_URI];
             string interval = (String)paraMap[Keys.INTERVAL];
             string packetNumber = (String)paraMap[Keys.PACKET_NUMBER];
@@ -164,7 +164,7 @@ namespace com.branovik.agent.module.tcp
         protected TcpDto ValidateAdditonalInput(Hashtable additionalParam, TcpDto dto)
         {
             string target_uri = (String)additionalParam[Keys.TARGET_URI];
-            string timeout_vla = (String)additionalParam[Keys.TIMEOUT_VAL];
+            string timeout_val = (String)additionalParam[Keys.TIMEOUT_VAL];
             string interval = (String)additionalParam[Keys.INTERVAL];
             string packetNumber = (String)additionalParam[Keys.PACKET_NUMBER];
             string packetSize = (String)additionalParam[Keys.PACKET_SIZE];
@@ -178,7 +178,7 @@ namespace com.branovik.agent.module.tcp
                 message.Append(Keys.TARGET_URI);
                 foundError = true;
             }
-            else if (String.IsNullOrEmpty(timeout_vla))
+            else if (String.IsNullOrEmpty(timeout_val))
             {
                 message.Append(Keys.TIMEOUT_VAL);
                 foundError = true;
@@ -217,7 +217,7 @@ namespace com.branovik.agent.module.tcp
             {
                 dto.errorString = null;
                 dto.targetUri = target_uri;
-                dto.timoutValue = int.Parse(timeout_vla);
+                dto.timoutValue = int.Parse(timeout_val);
             }
             return dto;
         }

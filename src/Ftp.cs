@@ -15,7 +15,7 @@ namespace com.branovik.agent.module.tcp
         }
 
         #region BaseModule Member 
-        public override DTOResponse Execute(DTORequest taskParmeter)
+        public override DTOResponse Execute(DTORequest taskParameter)
         {
             TcpDto dto = null;
 
@@ -24,8 +24,8 @@ namespace com.branovik.agent.module.tcp
 
             try
             {
-                Hashtable paramterMap = taskParmeter.getTaskParameter();
-                taskId = paramterMap[Keys.TASK_ID].ToString();
+                Hashtable parameterMap = taskParameter.getTaskParameter();
+                taskId = parameterMap[Keys.TASK_ID].ToString();
 
                 if (Logger.IsDebugEnabled)
                 {
@@ -35,9 +35,9 @@ namespace com.branovik.agent.module.tcp
                 dto.scanTime = currentTime;
 
                 dto = BuildScandDetailKeys(dto, String.Empty);
-                if (dto.BasicValidate(paramterMap))
+                if (dto.BasicValidate(parameterMap))
                 {
-                    dto = ValidateAdditonalInput(paramterMap, dto);
+                    dto = ValidateAdditonalInput(parameterMap, dto);
                     if (dto.errorString == null)
                     {
                         dto.setQuitCommand("quit\r\n");

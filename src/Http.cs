@@ -49,7 +49,7 @@ namespace com.branovik.agent.module.tcp
 
 			try
 			{
-				System.Collections.Hashtable parameter=taskParameter.getTaskParameter();  // get all task paramter
+				System.Collections.Hashtable parameter=taskParameter.getTaskParameter();  // get all task parameter
 				
 				taskId = parameter[Keys.TASK_ID].ToString();				
 				dto = new TcpDto(taskId);

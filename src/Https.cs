@@ -39,8 +39,8 @@ namespace com.branovik.agent.module.tcp
             CookieContainer httpSessionCookies = new CookieContainer();
 			try
 			{
-				Hashtable paramterMap = taskParameter.getTaskParameter();
-				taskId = paramterMap[Keys.TASK_ID].ToString();
+				Hashtable parameterMap = taskParameter.getTaskParameter();
+				taskId = parameterMap[Keys.TASK_ID].ToString();
 
                 if (Logger.IsDebugEnabled)
                 {
@@ -48,34 +48,34 @@ namespace com.branovik.agent.module.tcp
                 }
 				dto = new TcpDto(taskId);
 				dto.scanTime = currentTime;
-				normalResponseCode = (String)paramterMap[Keys.NORMAL_RESPONSECODE];
-				warningResponseCode = (String)paramterMap[Keys.WARNING_RESPONSECODE];
+				normalResponseCode = (String)parameterMap[Keys.NORMAL_RESPONSECODE];
+				warningResponseCode = (String)parameterMap[Keys.WARNING_RESPONSECODE];
 
-                sURI = (String)paramterMap[Keys.HTTP_URL];
+                sURI = (String)parameterMap[Keys.HTTP_URL];
 
-                if(paramterMap.ContainsKey(Keys.HTTP_USERNAME))
+                if(parameterMap.ContainsKey(Keys.HTTP_USERNAME))
                 {
-                    userName = (string)paramterMap[Keys.HTTP_USERNAME];
+                    userName = (string)parameterMap[Keys.HTTP_USERNAME];
                     if (userName.Contains(@"\"))
                     {
                         theDomain = userName.Substring(0, userName.IndexOf('\\'));
                         userName = userName.Substring(userName.IndexOf('\\')+1);
                     }
                 }
-                if(paramterMap.ContainsKey(Keys.HTTP_PASSWORD))
+                if(parameterMap.ContainsKey(Keys.HTTP_PASSWORD))
                 {
-                    password = (string)paramterMap[Keys.HTTP_PASSWORD];
+                    password = (string)parameterMap[Keys.HTTP_PASSWORD];
                 }
-                if(paramterMap.ContainsKey(Keys.HTTP_AUTHTYPE))
+                if(parameterMap.ContainsKey(Keys.HTTP_AUTHTYPE))
                 {
-                    authType = (string)paramterMap[Keys.HTTP_AUTHTYPE];
+                    authType = (string)parameterMap[Keys.HTTP_AUTHTYPE];
                     authType.Trim();
                 }
 
 				dto = BuildScandDetailKeys(dto, String.Empty);
-				if (dto.BasicValidate(paramterMap))
+				if (dto.BasicValidate(parameterMap))
 				{
-					dto = ValidateAdditonalInput(paramterMap, dto);
+					dto = ValidateAdditonalInput(parameterMap, dto);
 
 					if (dto.errorString == null)
 					{
@@ -302,9 +302,9 @@ namespace com.branovik.agent.module.tcp
 
                                 if (httpCallResponse != null)
                                 {
-                                    if (paramterMap.Contains(Keys.CONTENT_REGEX))
+                                    if (parameterMap.Contains(Keys.CONTENT_REGEX))
                                     {
-                                        TCPHelper.processWTSSearch(httpCallResponse, dto, (String)paramterMap[Keys.CONTENT_REGEX], "HTTPS_CNTMATCHED");
+                                        TCPHelper.processWTSSearch(httpCallResponse, dto, (String)parameterMap[Keys.CONTENT_REGEX], "HTTPS_CNTMATCHED");
                                     }
                                     else
                                     {

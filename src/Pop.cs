@@ -25,7 +25,7 @@ namespace com.branovik.agent.module.tcp
 			moduleName = "TCPModule.dll";
 		}
 
-		public override DTOResponse Execute(DTORequest taskParmeter)
+		public override DTOResponse Execute(DTORequest taskParameter)
 		{
 			TcpDto dto = null;
 			string scanTime = Utility.GetCurrentTimeString();
@@ -33,7 +33,7 @@ namespace com.branovik.agent.module.tcp
 
 			try
 			{
-				System.Collections.Hashtable parameter=taskParmeter.getTaskParameter();  // get all task paramter
+				System.Collections.Hashtable parameter=taskParameter.getTaskParameter();  // get all task parameter
 
 				taskId = parameter[Keys.TASK_ID].ToString();				
 
