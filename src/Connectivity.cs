@@ -87,7 +87,6 @@ namespace com.branovik.agent.module.tcp
         protected TcpDto sendPingMessage(DTORequest taskParameter, TcpDto dto)
         {
             Hashtable paraMap = taskParameter.getTaskParameter();
-            string target_uri = (String)paraMap[Keys.TARGET_URI];
             string interval = (String)paraMap[Keys.INTERVAL];
             string packetNumber = (String)paraMap[Keys.PACKET_NUMBER];
             string packetSize = (String)paraMap[Keys.PACKET_SIZE];

@@ -36,7 +36,6 @@ namespace com.branovik.agent.module.tcp
 			TcpDto dto = null;
 			string scanTime = Utility.GetCurrentTimeString();
 			String taskId = "0";
-			String response_code;
 			String normal_code;
 			String warning_code;						
 			String url;

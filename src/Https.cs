@@ -242,7 +242,6 @@ namespace com.branovik.agent.module.tcp
                             if (httpCallResponse != null)
                             {
                                 statusCode = Convert.ToInt32(httpCallResponse.StatusCode).ToString();
-                                String statusDescription = httpCallResponse.StatusDescription;
                             }
 
                             if (string.IsNullOrEmpty(dto.errorString))

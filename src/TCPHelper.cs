@@ -264,7 +264,6 @@ namespace com.branovik.agent.module.tcp
 		/// </returns>		
 		public static TcpDto processSocketError(SocketException e, TcpDto response)
 		{
-			String errorcode = (e.SocketErrorCode).ToString();
 			if (Logger.IsWarnEnabled)
 			{
 				Logger.Warn("TCP service got socketException: " + e.Message);
