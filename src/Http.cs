@@ -35,7 +35,7 @@ namespace com.branovik.agent.module.tcp
 		{
 			TcpDto dto = null;
 			string scanTime = Utility.GetCurrentTimeString();
-			String taskId = "0";
+			String taskId = Keys.ZEROSTRING;
 			String normal_code;
 			String warning_code;						
 			String url;

@@ -30,7 +30,7 @@ namespace com.branovik.agent.module.tcp
 		{
 			TcpDto dto = null;
 			string scanTime = Utility.GetCurrentTimeString();
-			String taskId = "0";
+			String taskId = Keys.ZEROSTRING;
 
 			try
 			{
